@@ -70,7 +70,9 @@ namespace AppServer
             List<string> tomadas;
             lock (filas)
             {
-                tomadas = Count < 0 ? filas.ToList() : filas.Take(Count).ToList();
+                // CommandText picks the rows that hold it.
+                IEnumerable<string> elegidas = filas.Where(f => f.Contains(CommandText));
+                tomadas = (Count < 0 ? elegidas : elegidas.Take(Count)).ToList();
             }
             RecsOut = tomadas.Count;
             return Paquete(tomadas);
