@@ -316,7 +316,11 @@ namespace KNmIcsikBD
             g_valueA = valueA;
             g_valueB = valueB;
             // The endpoint values are kept so that InicializaServer can rebuild the channel later.
-            // Each call replaces com with a new channel and does not close the previous one.
+            // Each call replaces com with a new channel and aborts the previous one.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             var discoveryClient = new ServiceWrapper<IAppServerWcf>(valueA, valueB);
             com = discoveryClient.Channel;
         }
