@@ -82,15 +82,12 @@ namespace KNmIcsikBD
                 }
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException to)
             {
+                // The server may have applied the delta already, so it is not sent again: the
+                // channel is rebuilt for the next call and the timeout reaches the caller.
                 InicializaServer();
-                result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                {
-                    return System.DBNull.Value;
-                }
-                return result;
+                throw new System.Runtime.InteropServices.COMException(to.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -288,8 +285,8 @@ namespace KNmIcsikBD
         /// replays the last ProgramLogin input. Both must have been called before any retry path
         /// runs; otherwise the values passed on are null. A login result of 1 becomes a
         /// COMException carrying the server's error text. Any other result, including the 0 that
-        /// ProgramLogin returns on a communication failure or timeout, lets the caller go ahead and
-        /// retry on the new channel.
+        /// ProgramLogin returns on a communication failure or timeout, lets the caller go ahead on
+        /// the new channel, where it retries or raises its own timeout.
         /// </summary>
         private void InicializaServer()
         {
@@ -575,16 +572,12 @@ namespace KNmIcsikBD
                 pDataOUT = (object)pDataOUTT;
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException to)
             {
+                // The server may still be running the statement, so it is not run again: the
+                // channel is rebuilt for the next call and the timeout reaches the caller.
                 InicializaServer();
-                object[] var_pDataIN;
-                var_pDataIN = (object[])pDataIN;
-                object[] pDataOUTT;
-                int result;
-                result = this.com.EjecutarSQL(var_pDataIN, out pDataOUTT, out pStError);
-                pDataOUT = (object)pDataOUTT;
-                return result;
+                throw new System.Runtime.InteropServices.COMException(to.GetType().FullName + "  " + this.Message);
             }
             catch (Exception ex)
             {

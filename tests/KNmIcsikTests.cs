@@ -190,15 +190,22 @@ namespace KNmIcsikBD.Tests
             int registros;
             Assert.Contains(fila, Leer(cliente, "Empleados", out registros));
 
+            // Here a dropped session surfaces as a timeout: a write or a statement is not sent again,
+            // but the channel is rebuilt and the login replayed for the next call.
+            servidor.Reiniciar();
+            COMException ex = Assert.Throws<COMException>(() => Escribir(cliente, "Empleados", fila, out errores));
+            Assert.StartsWith("System.TimeoutExceptionEl tiempo", ex.Message);
             servidor.Reiniciar();
             object salida;
             string error;
+            ex = Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error));
+            Assert.StartsWith("System.TimeoutException  El tiempo", ex.Message);
             Assert.Equal(0, cliente.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error));
             Assert.Equal("luis", ((object[])salida)[1]);
 
             KNmIcsik rechazado = Conectar("luis", "");
             servidor.Reiniciar();
-            COMException ex = Assert.Throws<COMException>(() => Leer(rechazado, "Empleados", out registros));
+            ex = Assert.Throws<COMException>(() => Leer(rechazado, "Empleados", out registros));
             Assert.Equal("Falta la clave del usuario luis", ex.Message);
         }
 
