@@ -19,7 +19,7 @@ namespace KNmIcsikBD
         /// Must be called before any other member, because every call goes through the channel
         /// created here.
         /// </summary>
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String host, String port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         System.DateTime BuscarFechaServidor();
@@ -49,8 +49,8 @@ namespace KNmIcsikBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         #region Metodos Midas
 
@@ -290,7 +290,7 @@ namespace KNmIcsikBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // The login output and error text land in the g_ fields, not in the caller's
             // variables. The caller keeps whatever it got from its own first login.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -308,17 +308,17 @@ namespace KNmIcsikBD
         {
         }
 
-        public void Set_Appserver(String valueA, String valueB)
+        public void Set_Appserver(String host, String port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             // The endpoint values are kept so that InicializaServer can rebuild the channel later.
             // Each call replaces com with a new channel and aborts the previous one.
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            var discoveryClient = new ServiceWrapper<IAppServerWcf>(valueA, valueB);
+            var discoveryClient = new ServiceWrapper<IAppServerWcf>(host, port);
             com = discoveryClient.Channel;
         }
 
