@@ -318,8 +318,7 @@ namespace KNmIcsikBD
             {
                 ((IClientChannel)com).Abort();
             }
-            var discoveryClient = new ServiceWrapper<IAppServerWcf>(host, port);
-            com = discoveryClient.Channel;
+            com = new ServiceWrapper<IAppServerWcf>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -336,12 +335,10 @@ namespace KNmIcsikBD
                 // The raw input is stored before the cast, so InicializaServer can replay exactly
                 // what the client sent at login.
                 g_data_in = p_data_in;
-                object[] pDataIN;
-                pDataIN = (object[])p_data_in;
 
                 object[] pDataOUT;
                 int result;
-                result = this.com.ProgramLogin(pDataIN, out pDataOUT, out p_txtError);
+                result = this.com.ProgramLogin((object[])p_data_in, out pDataOUT, out p_txtError);
 
                 p_data_out = pDataOUT;
                 return result;
@@ -352,14 +349,14 @@ namespace KNmIcsikBD
             }
             catch (CommunicationException comm)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = comm.Message;
                 return 0;
 
             }
             catch (TimeoutException to)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = to.Message;
                 return 0;
             }
@@ -386,7 +383,7 @@ namespace KNmIcsikBD
                 object[] varpDataOUT;
                 int result;
                 result = this.com.Generic(var_pDataIN, out varpDataOUT);
-                pDataOUT = (object)varpDataOUT;
+                pDataOUT = varpDataOUT;
                 return result;
             }
             catch (FaultException fault)
@@ -463,11 +460,10 @@ namespace KNmIcsikBD
             {
                 // Cast failures happen inside the try and come back as a COMException whose text
                 // starts with System.InvalidCastException.
-                object[] pArrProgramaIN = (object[])pArrPrograma;
                 object[] pDataOUTT;
 
-                this.com.BuscarPathProgramaArreglo(pArrProgramaIN, pStParams, pStTipUsua, pStCodUsua, out pDataOUTT);
-                pDataOUT = (object)pDataOUTT;
+                this.com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUTT);
+                pDataOUT = pDataOUTT;
             }
             catch (FaultException fault)
             {
@@ -492,12 +488,7 @@ namespace KNmIcsikBD
         {
             try
             {
-                object[] var_pDataIN;
-                var_pDataIN = (object[])pDataIN;
-                int result;
-
-                result = this.com.GenerarRMT(var_pDataIN);
-                return result;
+                return this.com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException fault)
             {
@@ -521,9 +512,7 @@ namespace KNmIcsikBD
         {
             try
             {
-                object[] pDataINN = (object[])pDataIN;
-
-                this.com.AsignaEmpresa(pDataINN);
+                this.com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException fault)
             {
@@ -547,12 +536,10 @@ namespace KNmIcsikBD
         {
             try
             {
-                object[] var_pDataIN;
-                var_pDataIN = (object[])pDataIN;
                 object[] pDataOUTT;
                 int result;
-                result = this.com.EjecutarSQL(var_pDataIN, out pDataOUTT, out pStError);
-                pDataOUT = (object)pDataOUTT;
+                result = this.com.EjecutarSQL((object[])pDataIN, out pDataOUTT, out pStError);
+                pDataOUT = pDataOUTT;
                 return result;
             }
             catch (FaultException fault)
@@ -561,15 +548,11 @@ namespace KNmIcsikBD
             }
             catch (CommunicationException)
             {
-                // The input is cast again because the variables declared inside the try block are
-                // not in scope here.
                 InicializaServer();
-                object[] var_pDataIN;
-                var_pDataIN = (object[])pDataIN;
                 object[] pDataOUTT;
                 int result;
-                result = this.com.EjecutarSQL(var_pDataIN, out pDataOUTT, out pStError);
-                pDataOUT = (object)pDataOUTT;
+                result = this.com.EjecutarSQL((object[])pDataIN, out pDataOUTT, out pStError);
+                pDataOUT = pDataOUTT;
                 return result;
             }
             catch (TimeoutException to)
